@@ -1,0 +1,85 @@
+using com.torroria.domain.Abstract;
+
+namespace com.torroria.domain
+{
+    /// <summary>
+    /// The least and the most of a nutrient per unit of product; an infinite Max is no maximum.
+    /// </summary>
+    public class Restricao
+    {
+        public Nutriente Nutriente { get; set; }
+        public double Min { get; set; }
+        public double Max { get; set; } = double.PositiveInfinity;
+    }
+
+    /// <summary>
+    /// The least and the most quantity of an affinity group's raw materials in a batch.
+    /// </summary>
+    public class RestricaoGrupo
+    {
+        public GrupoAfinidade GrupoAfinidade { get; set; }
+        public double Min { get; set; }
+        public double Max { get; set; } = double.PositiveInfinity;
+    }
+
+    /// <summary>
+    /// Nutriente1 between Min and Max times Nutriente2.
+    /// </summary>
+    public class RestricaoRelacaoNutrientes
+    {
+        public Nutriente Nutriente1 { get; set; }
+        public Nutriente Nutriente2 { get; set; }
+        public double Min { get; set; }
+        public double Max { get; set; } = double.PositiveInfinity;
+    }
+
+    public class MinMax
+    {
+        public double Min { get; set; }
+        public double Max { get; set; }
+    }
+
+    public enum ConstraintType
+    {
+        Lote
+    }
+
+    /// <summary>
+    /// Where a row of the model comes from: the offer, restriction or limit, and its problem.
+    /// </summary>
+    public class ConstraintInfo
+    {
+        public object Restricao { get; private set; }
+        public AbstractProblema Problema { get; private set; }
+
+        public ConstraintInfo(Oferta oferta, AbstractProblema problema)
+        {
+            Restricao = oferta;
+            Problema = problema;
+        }
+
+        public ConstraintInfo(Restricao restricao, Problema problema)
+        {
+            Restricao = restricao;
+            Problema = problema;
+        }
+
+        public ConstraintInfo(RestricaoGrupo restricao, Problema problema)
+        {
+            Restricao = restricao;
+            Problema = problema;
+        }
+
+        public ConstraintInfo(RestricaoRelacaoNutrientes restricao, Problema problema)
+        {
+            Restricao = restricao;
+            Problema = problema;
+        }
+
+        public ConstraintInfo(string name, ConstraintType type, MinMax limits, Problema problema)
+        {
+            Restricao = limits;
+            Problema = problema;
+        }
+    }
+}
