@@ -1,4 +1,3 @@
-using Domain.Actions;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
