@@ -149,6 +149,7 @@ namespace Tests
             Assert.Equal(6000, milho.Quantidade, 6);
             Assert.Equal(6000, milho.Quantidades.Values.Sum(), 6);
             Assert.Equal(4000, solucao.MateriasPrimas.Single(m => m.MateriaPrima == Soja).Quantidade, 6);
+            Assert.Equal(6000, solucao.Sensibilidades.Single(s => s.Name == "MP1_ub").Result, 6);
             Assert.Equal(2800, solucao.CustoTotal, 6);
             Assert.Equal(solucao.CustoTotal, solucao.Solucoes.Sum(s => s.CustoTotal), 6);
         }

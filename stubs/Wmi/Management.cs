@@ -85,7 +85,7 @@ namespace System.Management
         private readonly string field;
         private readonly string value;
 
-        public ManagementObject(string field, string value)
+        internal ManagementObject(string field, string value)
         {
             this.field = field;
             this.value = value;

@@ -3,40 +3,37 @@ using com.torroria.domain.Abstract;
 namespace com.torroria.domain
 {
     /// <summary>
-    /// The least and the most of a nutrient per unit of product; an infinite Max is no maximum.
+    /// The least and the most; an infinite Max is no maximum.
     /// </summary>
-    public class Restricao
+    public class MinMax
     {
-        public Nutriente Nutriente { get; set; }
         public double Min { get; set; }
         public double Max { get; set; } = double.PositiveInfinity;
+    }
+
+    /// <summary>
+    /// The least and the most of a nutrient per unit of product.
+    /// </summary>
+    public class Restricao : MinMax
+    {
+        public Nutriente Nutriente { get; set; }
     }
 
     /// <summary>
     /// The least and the most quantity of an affinity group's raw materials in a batch.
     /// </summary>
-    public class RestricaoGrupo
+    public class RestricaoGrupo : MinMax
     {
         public GrupoAfinidade GrupoAfinidade { get; set; }
-        public double Min { get; set; }
-        public double Max { get; set; } = double.PositiveInfinity;
     }
 
     /// <summary>
     /// Nutriente1 between Min and Max times Nutriente2.
     /// </summary>
-    public class RestricaoRelacaoNutrientes
+    public class RestricaoRelacaoNutrientes : MinMax
     {
         public Nutriente Nutriente1 { get; set; }
         public Nutriente Nutriente2 { get; set; }
-        public double Min { get; set; }
-        public double Max { get; set; } = double.PositiveInfinity;
-    }
-
-    public class MinMax
-    {
-        public double Min { get; set; }
-        public double Max { get; set; }
     }
 
     public enum ConstraintType
