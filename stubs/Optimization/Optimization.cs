@@ -53,7 +53,7 @@ namespace Optimization
         public IVariable Variable { get; private set; }
         public double Factor { get; private set; }
 
-        public Term(IVariable variable, double factor)
+        internal Term(IVariable variable, double factor)
         {
             Variable = variable;
             Factor = factor;
@@ -174,7 +174,7 @@ namespace Optimization
         public Expression Expression { get; set; }
         public string Name { get; private set; }
 
-        public Objective(Expression expression, string name)
+        internal Objective(Expression expression, string name)
         {
             Expression = expression;
             Name = name;
