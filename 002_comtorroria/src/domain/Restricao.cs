@@ -49,34 +49,30 @@ namespace com.torroria.domain
         public object Restricao { get; private set; }
         public AbstractProblema Problema { get; private set; }
 
-        public ConstraintInfo(Oferta oferta, AbstractProblema problema)
-        {
-            Restricao = oferta;
-            Problema = problema;
-        }
-
-        public ConstraintInfo(Restricao restricao, Problema problema)
+        private ConstraintInfo(object restricao, AbstractProblema problema)
         {
             Restricao = restricao;
             Problema = problema;
         }
 
-        public ConstraintInfo(RestricaoGrupo restricao, Problema problema)
+        public ConstraintInfo(Oferta oferta, AbstractProblema problema) : this((object)oferta, problema)
         {
-            Restricao = restricao;
-            Problema = problema;
         }
 
-        public ConstraintInfo(RestricaoRelacaoNutrientes restricao, Problema problema)
+        public ConstraintInfo(Restricao restricao, Problema problema) : this((object)restricao, problema)
         {
-            Restricao = restricao;
-            Problema = problema;
         }
 
-        public ConstraintInfo(string name, ConstraintType type, MinMax limits, Problema problema)
+        public ConstraintInfo(RestricaoGrupo restricao, Problema problema) : this((object)restricao, problema)
         {
-            Restricao = limits;
-            Problema = problema;
+        }
+
+        public ConstraintInfo(RestricaoRelacaoNutrientes restricao, Problema problema) : this((object)restricao, problema)
+        {
+        }
+
+        public ConstraintInfo(string name, ConstraintType type, MinMax limits, Problema problema) : this((object)limits, problema)
+        {
         }
     }
 }
