@@ -104,5 +104,10 @@ namespace com.torroria.domain
         {
             return JsonConvert.DeserializeObject<PrecosLista>(File.ReadAllText(path));
         }
+
+        public override string ToString()
+        {
+            return Nome;
+        }
     }
 }

@@ -40,6 +40,11 @@ namespace com.torroria.domain
         public List<RestricaoGrupo> RestricoesGrupo { get; set; } = new List<RestricaoGrupo>();
         public List<RestricaoRelacaoNutrientes> RestricoesRelacoesNutrientes { get; set; } = new List<RestricaoRelacaoNutrientes>();
         public UltimaOptimizacao UltimaOptimizacao { get; set; }
+
+        public override string ToString()
+        {
+            return Nome;
+        }
     }
 
     /// <summary>
