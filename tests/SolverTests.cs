@@ -122,9 +122,11 @@ namespace Tests
         public void DiagnosesInfeasibleBlend()
         {
             // 50% protein is more than soja alone gives (44%): 60 of protein must be given up.
-            var solucao = Solver.Solve(Racao("1", 0.5), true);
+            var problema = Racao("1", 0.5);
+            var solucao = Solver.Solve(problema, true);
 
             Assert.Equal(Status.INFEASIBLE, solucao.Status);
+            Assert.Null(problema.UltimaOptimizacao);
             Assert.Equal(1000, Quantidade(solucao, Soja), 6);
             Assert.Equal(60, solucao.Sensibilidades.Single(s => s.Name == "N1_lb").Relax, 6);
             Assert.All(solucao.Sensibilidades.Where(s => s.Name != "N1_lb"), s => Assert.Equal(0, s.Relax));
@@ -150,6 +152,7 @@ namespace Tests
             Assert.Equal(6000, milho.Quantidades.Values.Sum(), 6);
             Assert.Equal(4000, solucao.MateriasPrimas.Single(m => m.MateriaPrima == Soja).Quantidade, 6);
             Assert.Equal(6000, solucao.Sensibilidades.Single(s => s.Name == "MP1_ub").Result, 6);
+            Assert.Equal(0.2, solucao.Solucoes.Last().Sensibilidades.Single(s => s.Name == "p2_N1_lb").Result, 6);
             Assert.Equal(2800, solucao.CustoTotal, 6);
             Assert.Equal(solucao.CustoTotal, solucao.Solucoes.Sum(s => s.CustoTotal), 6);
         }

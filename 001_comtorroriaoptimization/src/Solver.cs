@@ -55,6 +55,9 @@ namespace com.torroria.optimization
             // instances that constraintsSources maps to, so relaxed amounts can be attached to the
             // right sensitivity rows.
             if (relax && solucao.Status == com.torroria.domain.Status.INFEASIBLE) {
+                // The relaxed cost carries the slack penalties, so it is not kept as the last
+                // optimization.
+                var ultimaOptimizacao = problema.UltimaOptimizacao;
                 // 定义目标函数
                 var objective = model.Objectives.First ();
                 foreach (ConstraintExtra constraint in model.Constraints) {
@@ -94,6 +97,7 @@ namespace com.torroria.optimization
 
                 // 执行求解松弛问题
                 solucao = ProcessSolution (lpRelax, constraintsSources, problema, model);
+                problema.UltimaOptimizacao = ultimaOptimizacao;
 
                 // Status stays INFEASIBLE even when the relaxed model solves. This tells callers
                 // the mix breaks the stated limits. The amounts are in each sensitivity's Relax
@@ -253,6 +257,7 @@ namespace com.torroria.optimization
             } else if (res == lpsolve.lpsolve_return.INFEASIBLE || res == lpsolve.lpsolve_return.NUMFAILURE) {
                 solucao.Status = com.torroria.domain.Status.INFEASIBLE;
             } else {
+                lpsolve.delete_lp (lp);
                 throw new Exception ("solution status is " + res);
             }
 
@@ -288,12 +293,14 @@ namespace com.torroria.optimization
                     Info = constraintsSources [row_name]
                 };
 
-                // Nutrient rows were built as totals over the whole batch. Dividing by Lote gives
-                // per-unit figures again. For example, 20 over a batch of 1000 becomes 0.02.
+                // Nutrient rows were built as totals over the whole batch, or over the forecast
+                // production in a multi-product blend (null problema). Dividing by that quantity
+                // gives per-unit figures again. For example, 20 over a batch of 1000 becomes 0.02.
                 if (lpSens.Info.Restricao is Restricao) {
-                    lpSens.Result /= lpSens.Info.Problema.Lote;
-                    lpSens.From /= lpSens.Info.Problema.Lote;
-                    lpSens.Till /= lpSens.Info.Problema.Lote;
+                    var total = problema == null ? ((Problema)lpSens.Info.Problema).PrevisaoFabrico : lpSens.Info.Problema.Lote;
+                    lpSens.Result /= total;
+                    lpSens.From /= total;
+                    lpSens.Till /= total;
                 }
 
                 solucao.Sensibilidades.Add (lpSens);
