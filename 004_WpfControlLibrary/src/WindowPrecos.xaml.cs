@@ -79,7 +79,7 @@ namespace WpfControlLibrary
             // The title is set before SetCurrency, so it shows the currency the file was saved in.
             Title = $"{filePath} ({lista.ModifiedOn}) [{lista.Moeda}]";
             // Converting to the file's own currency gives a factor of 1 for the loaded list, but
-            // it still rebuilds the grid and brings the comparison lists into that currency.
+            // it still rebuilds the grid and converts the comparison lists into that currency.
             SetCurrency(lista.Moeda);
 
             // Reset last because SetCurrency and updateContext can raise change notifications on
@@ -99,13 +99,13 @@ namespace WpfControlLibrary
             // Factor from the list's current currency to the target: with rates EUR=1 and USD=1.1,
             // EUR to USD gives r = 1/1 * 1.1 = 1.1.
             var r = (1.0 / rates[lista.Moeda]) * rates[currency];
-            // All three lists are scaled by the same factor and relabelled, so the comparison
-            // columns stay in the displayed currency.
+            // Each list is scaled from its own currency and relabelled, so the comparison columns
+            // end in the displayed currency.
             lista.multiply(r);
             lista.Moeda = currency;
-            listaUltimaCompra.multiply(r);
+            listaUltimaCompra.multiply((1.0 / rates[listaUltimaCompra.Moeda]) * rates[currency]);
             listaUltimaCompra.Moeda = currency;
-            listaPrecoMedio.multiply(r);
+            listaPrecoMedio.multiply((1.0 / rates[listaPrecoMedio.Moeda]) * rates[currency]);
             listaPrecoMedio.Moeda = currency;
             updateContext();
         }
@@ -201,7 +201,8 @@ namespace WpfControlLibrary
         private void CommandBinding_New_Executed(object sender, ExecutedRoutedEventArgs e)
         {
             filePath = null;
-            lista = new PrecosLista { Moeda = "EUR" };
+            // The new list starts in the displayed currency, the one the comparison lists are in.
+            lista = new PrecosLista { Moeda = lista.Moeda };
             Title = "New";
             // A new list counts as unsaved so that closing asks whether to save.
             isModified = true;
@@ -355,11 +356,14 @@ namespace WpfControlLibrary
         {
             if (isModified)
             {
-                // Yes with no file path opens Save As; cancelling that dialog still lets the
-                // window close.
+                // Yes with no file path opens Save As; cancelling that dialog leaves the list
+                // modified and keeps the window open.
                 var result = Interaction.MsgBox(Strings.saveChangesQuestion, MsgBoxStyle.YesNoCancel, "TorroRia");
                 if (result == MsgBoxResult.Yes)
+                {
                     CommandBinding_Save_Executed(sender, null);
+                    e.Cancel = isModified;
+                }
                 else if (result == MsgBoxResult.Cancel)
                     e.Cancel = true;
             }
