@@ -150,7 +150,12 @@ namespace com.torroria
                     }
                     else
                     {
-                        // Timed out.
+                        // Timed out: the converter is stopped and waited for, so no output arrives
+                        // after the handles are released, and the PDF counts as failed.
+                        if (!p.HasExited)
+                            p.Kill();
+                        p.WaitForExit();
+                        throw new Exception("Timed out: " + error.ToString());
                     }
 
                 }
