@@ -58,12 +58,13 @@ namespace com.torroria.optimization
                 // The relaxed cost carries the slack penalties, so it is not kept as the last
                 // optimization.
                 var ultimaOptimizacao = problema.UltimaOptimizacao;
-                // 定义目标函数
+                // The objective function
                 var objective = model.Objectives.First ();
                 foreach (ConstraintExtra constraint in model.Constraints) {
                     // The batch row is never relaxed, so the total quantity always equals Lote.
                     if (constraint.Name != "lote") {
-                        // 为约束的下界和上界创建松弛变量,并将松弛变量添加到目标函数中
+                        // Slack variables are made for the row's lower and upper bounds and
+                        // added to the objective function
                         if (!Double.IsInfinity (constraint.UpperBound)) {
                             var ub = new VariableExtra ("relax_ub_" + constraint.Name, constraint.info);
                             model.AddVariable (ub);
@@ -91,11 +92,11 @@ namespace com.torroria.optimization
                         }
                     }
                 }
-                // 根据添加的松弛变量和约束构建新的线性规划模型
+                // A new lp model is built from the model with the slack variables added
                 var lpRelax = Solver.lpModel (model, new Dictionary<String, ConstraintInfo> ());
                 lpsolve.write_lp (lpRelax, "lp_relax.lp");
 
-                // 执行求解松弛问题
+                // Solve the relaxed problem
                 solucao = ProcessSolution (lpRelax, constraintsSources, problema, model);
                 problema.UltimaOptimizacao = ultimaOptimizacao;
 
@@ -127,12 +128,12 @@ namespace com.torroria.optimization
             foreach (var item in problema.Problemas) {
                 var model = getModel (item, prices);
 
-                foreach (VariableMateriaPrima var in model.Variables) {
-                    var.Name = String.Format ("p{0}_{1}", lpConvertName (item.Id), var.Name);
+                foreach (VariableMateriaPrima variable in model.Variables) {
+                    variable.Name = String.Format ("p{0}_{1}", lpConvertName (item.Id), variable.Name);
                     // Bounds stated per batch are rescaled to the forecast production. For
                     // example, a max of 200 with Lote 1000 and PrevisaoFabrico 5000 becomes 1000.
-                    var.LowerBound = var.LowerBound / item.Lote * item.PrevisaoFabrico;
-                    var.UpperBound = var.UpperBound / item.Lote * item.PrevisaoFabrico;
+                    variable.LowerBound = variable.LowerBound / item.Lote * item.PrevisaoFabrico;
+                    variable.UpperBound = variable.UpperBound / item.Lote * item.PrevisaoFabrico;
                 }
 
                 foreach (ConstraintExtra constraint in model.Constraints) {
@@ -147,7 +148,7 @@ namespace com.torroria.optimization
                     }
                 }
 
-                objectives.Add ((model.GetObjective ("obj")).Expression);
+                objectives.Add (model.GetObjective ("obj").Expression);
 
                 multi.AddVariables (model.Variables);
                 multi.AddConstraints (model.Constraints);
@@ -326,7 +327,7 @@ namespace com.torroria.optimization
                 var variable = model.GetVariable (col_name);
 
                 if (variable is VariableMateriaPrima) {
-                    var variableMp = (variable as VariableMateriaPrima);
+                    var variableMp = variable as VariableMateriaPrima;
                     var lpVar = new LpVariable {
                         Name = col_name,
                         MateriaPrima = variableMp.MateriaPrima,
@@ -391,7 +392,7 @@ namespace com.torroria.optimization
                 }
             }
 
-            return values.ToArray ();
+            return values;
         }
 
         private static Optimization.Model getModel (Problema problema, PrecosLista prices)
