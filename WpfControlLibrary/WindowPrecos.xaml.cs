@@ -222,7 +222,7 @@ namespace WpfControlLibrary
             foreach (MenuItem item in (sender as MenuItem).Items)
                 item.IsChecked = false;
 
-            (ori as MenuItem).IsChecked = true;
+            ori.IsChecked = true;
         }
 
         private void MenuItem_Currency_Checked(object sender, RoutedEventArgs e)
@@ -303,9 +303,9 @@ namespace WpfControlLibrary
             if (sfd.ShowDialog() == false)
                 return;
 
-            var ListagemPrecos = new ListagemPrecos();
-            ListagemPrecos.addPrecos(lista);
-            ListagemPrecos.ToPDF(sfd.FileName);
+            var listagemPrecos = new ListagemPrecos();
+            listagemPrecos.addPrecos(lista);
+            listagemPrecos.ToPDF(sfd.FileName);
         }
 
         private void MenuItem_Export_CSV(object sender, RoutedEventArgs e)

@@ -168,7 +168,7 @@ namespace com.torroria
         /// <summary>
         /// http://stackoverflow.com/questions/1042339/c-sharp-object-to-dictionary
         /// </summary>
-        public static Dictionary<string, Object> ObjectToDictonary(Object obj)
+        public static Dictionary<string, Object> ObjectToDictionary(Object obj)
         {            
             // Throws if obj is null. Only public instance fields and properties are collected.
             Dictionary<string, Object> dict_field = obj.GetType().GetFields().ToDictionary(field => field.Name, field => field.GetValue(obj));
